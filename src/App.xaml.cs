@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace FlightSim.Telemetry.Client;
+
+public partial class App : Application;
