@@ -50,6 +50,13 @@ public partial class MainWindow : Window
         };
     }
 
+    private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+    {
+        HwndSource.FromHwnd(new WindowInteropHelper(this).Handle).AddHook(WndProc);
+        _simTimer.Start();
+        _uploadTimer.Start();
+    }
+
     private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
         _simConnect.HandleWindowMessage(msg);
