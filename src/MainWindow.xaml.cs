@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         _config = AppConfig.Load();
         TelemetryKeyTextBox.Text = _config.TelemetryKey ?? "";
 
-        _uploader = new TelemetryUploader("https://flight-telemetry.example");
+        _uploader = new TelemetryUploader(Environment.GetEnvironmentVariable("TELEMETRY_API_URL") ?? "https://flight-telemetry.example");
 
         // The status text is set through the Dispatcher because the event is raised wherever the
         // disconnect is detected.
